@@ -22,8 +22,9 @@ public class ConnectorCoreFileTests
             Assert.Contains("redirectprinters:i:0", lines);
             Assert.Contains("redirectclipboard:i:0", lines);
 
-            var plain = File.ReadAllLines(RdpFileWriter.Write(new ConnectionProfile(), "127.0.0.4", 1));
-            Assert.DoesNotContain(plain, l => l.StartsWith("username") || l.StartsWith("use multimon"));
+            File.Delete(path);
+            path = RdpFileWriter.Write(new ConnectionProfile(), "127.0.0.4", 1);
+            Assert.DoesNotContain(File.ReadAllLines(path), l => l.StartsWith("username") || l.StartsWith("use multimon"));
         }
         finally { File.Delete(path); }
     }

@@ -15,12 +15,12 @@ public class TunnelClientTests
         var port = client.Start(out var listener);
         using var cts = new CancellationTokenSource();
         var loop = client.AcceptLoopSafeAsync(listener, cts.Token);
-        using (var local = new TcpClient("127.0.0.9", port))
+        using (var local = new TcpClient("127.0.0.9", port) { ReceiveTimeout = 10000 })
         {
             var stream = local.GetStream();
-            await stream.WriteAsync(new byte[] { 1, 2, 3 }, 0, 3);
+            stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
             var buf = new byte[3];
-            for (var read = 0; read < 3;) read += await stream.ReadAsync(buf, read, 3 - read);
+            for (var read = 0; read < 3;) read += stream.Read(buf, read, 3 - read);
             Assert.Equal(new byte[] { 1, 2, 3 }, buf);
         }
 
