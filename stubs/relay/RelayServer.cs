@@ -103,8 +103,7 @@ public sealed class RelayServer
         var host = _cfg.Hosts.FirstOrDefault(h => h.AgentToken == token);
         if (host is null)
         {
-            _log("Odrzucono agenta: nieznany token.");
-            await Framing.WriteMessageAsync(stream, new ControlMessage { Type = MsgType.ConnectError, Reason = "Nieznany token agenta" }, ct);
+            await RefuseAsync(stream, "Nieznany token agenta", ct);
             return;
         }
         var channel = new AgentChannel(stream);
@@ -129,35 +128,48 @@ public sealed class RelayServer
     private async Task ClientAsync(Stream client, ControlMessage req, CancellationToken ct)
     {
         var host = _cfg.Hosts.FirstOrDefault(h => h.HostId == req.HostId);
-        string? error = null;
         if (host is null || req.Token is null || !host.ClientTokens.Contains(req.Token))
-            error = $"Brak dostępu: nieprawidłowy token dla hosta {req.HostId}.";
-        else if (!_online.TryGetValue(host.HostId, out var channel))
-            error = $"Host {host.HostId} jest offline.";
-        else
         {
-            var tunnelId = Guid.NewGuid().ToString("N");
-            var bind = new TaskCompletionSource<Stream>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _pending[tunnelId] = bind;
-            await channel.SendAsync(new ControlMessage { Type = MsgType.OpenData, TunnelId = tunnelId }, ct);
-            Stream agent;
-            try { agent = await bind.Task.WaitAsync(BindTimeout, ct); }
-            catch (TimeoutException)
-            {
-                _pending.TryRemove(tunnelId, out _);
-                await Framing.WriteMessageAsync(client, new ControlMessage { Type = MsgType.ConnectError, Reason = $"Agent hosta {host.HostId} nie otworzył tunelu." }, ct);
-                return;
-            }
-            await using (agent)
-            {
-                await Framing.WriteMessageAsync(client, new ControlMessage { Type = MsgType.ConnectReady, TunnelId = tunnelId }, ct);
-                _log($"Tunel {tunnelId} -> {host.HostId}");
-                await Task.WhenAny(client.CopyToAsync(agent, ct), agent.CopyToAsync(client, ct));
-            }
+            await RefuseAsync(client, $"Brak dostępu: nieprawidłowy token dla hosta {req.HostId}.", ct);
             return;
         }
-        _log(error);
-        await Framing.WriteMessageAsync(client, new ControlMessage { Type = MsgType.ConnectError, Reason = error }, ct);
+        if (!_online.TryGetValue(host.HostId, out var channel))
+        {
+            await RefuseAsync(client, $"Host {host.HostId} jest offline.", ct);
+            return;
+        }
+
+        var tunnelId = Guid.NewGuid().ToString("N");
+        var bind = new TaskCompletionSource<Stream>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _pending[tunnelId] = bind;
+        Stream agent;
+        try
+        {
+            await channel.SendAsync(new ControlMessage { Type = MsgType.OpenData, TunnelId = tunnelId }, ct);
+            agent = await bind.Task.WaitAsync(BindTimeout, ct);
+        }
+        catch (TimeoutException)
+        {
+            await RefuseAsync(client, $"Agent hosta {host.HostId} nie otworzył tunelu.", ct);
+            return;
+        }
+        finally
+        {
+            _pending.TryRemove(tunnelId, out _);
+        }
+        await using (agent)
+        {
+            await Framing.WriteMessageAsync(client, new ControlMessage { Type = MsgType.ConnectReady, TunnelId = tunnelId }, ct);
+            _log($"Tunel {tunnelId} -> {host.HostId}");
+            await Task.WhenAny(client.CopyToAsync(agent, ct), agent.CopyToAsync(client, ct));
+        }
+    }
+
+    /// <summary>Odmowa: powod do logu i do drugiej strony jako connect_error; polaczenie zamyka HandleAsync.</summary>
+    private async Task RefuseAsync(Stream stream, string reason, CancellationToken ct)
+    {
+        _log("Odmowa: " + reason);
+        await Framing.WriteMessageAsync(stream, new ControlMessage { Type = MsgType.ConnectError, Reason = reason }, ct);
     }
 
     /// <summary>Kanal kontrolny agenta; zapisy z roznych zadan nie moga sie przeplatac.</summary>

@@ -97,7 +97,7 @@ public sealed class AgentRelayTests : IAsyncLifetime
     public async Task UnknownAgentTokenIsRefusedAndRetried()
     {
         using var agent = StartAgent("nieznany-token");
-        int Refusals() { lock (_relayLog) return _relayLog.Count(l => l.StartsWith("Odrzucono agenta")); }
+        int Refusals() { lock (_relayLog) return _relayLog.Count(l => l == "Odmowa: Nieznany token agenta"); }
         while (Refusals() < 2) await Task.Delay(100, _cts.Token);
         await agent.StopAsync();
     }
