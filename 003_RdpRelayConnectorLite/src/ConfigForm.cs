@@ -229,6 +229,7 @@ public sealed class ConfigForm : Form
         if (_current == null) return;
         var result = MessageBox.Show("Usunąć host „" + _current.DisplayName + "”?", "Potwierdź", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
         if (result != DialogResult.Yes) return;
+        var index = _cfg.Hosts.IndexOf(_current);
         try
         {
             _cfg.RemoveHost(_current);
@@ -242,6 +243,9 @@ public sealed class ConfigForm : Form
         }
         catch (UnauthorizedAccessException)
         {
+            // Save failed before _current was cleared: the entry goes back to its place, so the
+            // list, its indices and the file still match.
+            _cfg.Hosts.Insert(index, _current!);
             HandleConfigWriteDenied();
         }
     }
