@@ -19,6 +19,7 @@ public static class Connector
     {
         error = null;
         TunnelClient? client = null;
+        TcpListener? listener = null;
         try
         {
             client = new TunnelClient(new TunnelSettings
@@ -44,7 +45,6 @@ public static class Connector
             }
 
             int localPort;
-            TcpListener listener;
             try
             {
                 localPort = client.Start(out listener);
@@ -91,13 +91,15 @@ public static class Connector
                     try { File.Delete(rdpPath); } catch { }
                 }, ct);
             }
+            else listener.Stop();   // bez mstsc nikt się nie połączy
 
             return proc;
         }
         catch (Exception ex)
         {
             // Any other failure, including a cancelled access check, ends here with error set and
-            // no process returned.
+            // no process returned. A listener already open is stopped, which ends the accept loop.
+            listener?.Stop();
             error = "Nie udało się połączyć:\n" + ex.Message;
             return null;
         }
