@@ -19,7 +19,7 @@ public sealed class RelayFixture : IDisposable
         _echo.Start();
         _ = EchoLoopAsync();
         Run("stubs/relay/bin/Debug/net10.0/RdpRelay.Relay.dll", null);
-        Run("002_Agent/bin/Debug/net10.0/RdpRelay.Agent.dll", ((IPEndPoint)_echo.LocalEndpoint).Port);
+        Run("RdpRelay.Agent/bin/Debug/net10.0/RdpRelay.Agent.dll", ((IPEndPoint)_echo.LocalEndpoint).Port);
 
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!TryAccess("klient-dev-token", "biuro-pc").allowed)
