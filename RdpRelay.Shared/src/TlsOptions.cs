@@ -19,7 +19,7 @@ public static class TlsHelper
         {
             ServerCertificate = serverCert,
             ClientCertificateRequired = false,
-            EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13
+            EnabledSslProtocols = Protocols
         };
         await ssl.AuthenticateAsServerAsync(opts, ct).ConfigureAwait(false);
         return ssl;
@@ -35,7 +35,7 @@ public static class TlsHelper
         var opts = new SslClientAuthenticationOptions
         {
             TargetHost = targetHost,
-            EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13
+            EnabledSslProtocols = Protocols
         };
         await ssl.AuthenticateAsClientAsync(opts, ct).ConfigureAwait(false);
         return ssl;

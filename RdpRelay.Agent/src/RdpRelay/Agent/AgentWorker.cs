@@ -60,12 +60,12 @@ public sealed class AgentWorker : BackgroundService
 
         await Framing.WriteMessageAsync(controlStream, new ControlMessage
         {
-            Type = "agent_register",
+            Type = MsgType.AgentRegister,
             Token = _cfg.Token,
         }, ct).ConfigureAwait(false);
 
         var reply = await Framing.ReadMessageAsync(controlStream, ct).ConfigureAwait(false);
-        if (reply is null || reply.Type != "agent_registered" || string.IsNullOrEmpty(reply.HostId))
+        if (reply is null || reply.Type != MsgType.AgentRegistered || string.IsNullOrEmpty(reply.HostId))
             throw new InvalidOperationException(
                 $"Rejestracja odrzucona: {reply?.Reason ?? reply?.Type ?? "brak odpowiedzi"}");
         var hostId = reply.HostId!;
@@ -85,12 +85,12 @@ public sealed class AgentWorker : BackgroundService
                 }
                 switch (msg.Type)
                 {
-                    case "open_data" when !string.IsNullOrEmpty(msg.TunnelId):
+                    case MsgType.OpenData when !string.IsNullOrEmpty(msg.TunnelId):
                         var tunnelId = msg.TunnelId!;
                         var targetPort = msg.TargetPort ?? _cfg.TargetPort;
                         _ = Task.Run(() => OpenDataTunnelAsync(tunnelId, targetPort, ct), ct);
                         break;
-                    case "heartbeat_ack":
+                    case MsgType.HeartbeatAck:
                         // celowo bez logu — nie spamuj
                         break;
                     default:
@@ -127,7 +127,7 @@ public sealed class AgentWorker : BackgroundService
 
             await Framing.WriteMessageAsync(relayStream, new ControlMessage
             {
-                Type = "data_bind",
+                Type = MsgType.DataBind,
                 TunnelId = tunnelId,
             }, ct).ConfigureAwait(false);
 
@@ -160,7 +160,7 @@ public sealed class AgentWorker : BackgroundService
             while (!ct.IsCancellationRequested)
             {
                 await Task.Delay(TimeSpan.FromSeconds(_cfg.HeartbeatSeconds), ct).ConfigureAwait(false);
-                await Framing.WriteMessageAsync(controlStream, new ControlMessage { Type = "heartbeat" }, ct)
+                await Framing.WriteMessageAsync(controlStream, new ControlMessage { Type = MsgType.Heartbeat }, ct)
                     .ConfigureAwait(false);
             }
         }
