@@ -23,31 +23,31 @@ public sealed class LiteConfig
 
     private static string ConfigDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RALDAREN", "ZdalnyPulpit");
-    private static string Path_ => Path.Combine(ConfigDir, "config.json");
+    private static string ConfigPath => Path.Combine(ConfigDir, "config.json");
 
-    public static bool Exists() => File.Exists(Path_);
+    public static bool Exists() => File.Exists(ConfigPath);
 
     public static LiteConfig? Load()
     {
         try
         {
-            if (!File.Exists(Path_)) return null;
-            var json = File.ReadAllText(Path_);
+            if (!File.Exists(ConfigPath)) return null;
+            var json = File.ReadAllText(ConfigPath);
             // Obecny format { "hosts": [...] }; dawny klient RDP miał płaski obiekt.
-            using var doc = System.Text.Json.JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             // A root object with "hosts" is the current format. Any other JSON is read as the
             // older flat object.
             if (doc.RootElement.ValueKind == JsonValueKind.Object &&
                 doc.RootElement.TryGetProperty("hosts", out _))
             {
-                var loaded = System.Text.Json.JsonSerializer.Deserialize<LiteConfig>(json, JsonOpts) ?? new LiteConfig();
+                var loaded = JsonSerializer.Deserialize<LiteConfig>(json, JsonOpts) ?? new LiteConfig();
                 // Entries without an Id get one. Saving is best-effort, so a file that cannot be
                 // written still loads.
                 if (loaded.EnsureIds())
                     try { loaded.Save(); } catch { }   // przy okazji uzupełnij Id
                 return loaded;
             }
-            var rdp = System.Text.Json.JsonSerializer.Deserialize<LegacyConfig>(json, JsonOpts);
+            var rdp = JsonSerializer.Deserialize<LegacyConfig>(json, JsonOpts);
             var cfg = new LiteConfig();
             // A flat object without HostId gives an empty config, not null.
             if (rdp != null && !string.IsNullOrWhiteSpace(rdp.HostId))
@@ -69,8 +69,8 @@ public sealed class LiteConfig
 
     public void Save()
     {
-        System.IO.Directory.CreateDirectory(ConfigDir);
-        System.IO.File.WriteAllText(Path_, System.Text.Json.JsonSerializer.Serialize(this, JsonOpts));
+        Directory.CreateDirectory(ConfigDir);
+        File.WriteAllText(ConfigPath, JsonSerializer.Serialize(this, JsonOpts));
     }
 
     public HostEntry? FindByHostId(string hostId) =>

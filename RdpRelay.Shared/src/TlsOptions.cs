@@ -53,8 +53,8 @@ public static class TlsHelper
         return new X509Certificate2(
             pfxPath,
             password,
-            System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.MachineKeySet
-            | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.PersistKeySet);
+            X509KeyStorageFlags.MachineKeySet
+            | X509KeyStorageFlags.PersistKeySet);
     }
 }
 
